@@ -103,6 +103,7 @@ public partial class MainWindow : global::System.Windows.Window
                 }
             }
 
+            this.installing = false;
             this.Close();
         }
         catch (Exception ex)
