@@ -1,6 +1,8 @@
 namespace KingSetup;
 
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -11,7 +13,7 @@ using Microsoft.Win32;
 /// <summary>
 /// Interaction logic for MainWindow.xaml.
 /// </summary>
-public partial class MainWindow : global::System.Windows.Window
+public partial class MainWindow : Window
 {
     private const string ProductFolder = "King Project";
 
@@ -41,7 +43,7 @@ public partial class MainWindow : global::System.Windows.Window
 
     private static string? FindPreviousInstall()
     {
-        using RegistryKey? k = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductId + @"_is1");
+        using RegistryKey? k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductId + @"_is1");
         // The "_is1" key under HKCU is where a previous per-user install records its folder. The
         // trailing separator is trimmed so the ordinal comparison in ValidateDirectory matches the
         // trimmed path it builds.
@@ -67,7 +69,7 @@ public partial class MainWindow : global::System.Windows.Window
         try
         {
             destination = this.ValidateDirectory(this.FolderPath.Text);
-            System.Collections.Generic.List<string> tasks = [];
+            List<string> tasks = [];
             if (this.DesktopShortcut.IsChecked == true)
             {
                 tasks.Add("desktopicon");
@@ -114,15 +116,15 @@ public partial class MainWindow : global::System.Windows.Window
             this.InstallButton.IsEnabled = true;
             this.AdvancedButton.IsEnabled = true;
             this.Progress.Visibility = Visibility.Hidden;
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 ex.Message,
                 "King Project",
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Warning);
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
         }
     }
 
-    private static async Task RunInstallerAsync(string destination, System.Collections.Generic.IReadOnlyCollection<string> tasks)
+    private static async Task RunInstallerAsync(string destination, IReadOnlyCollection<string> tasks)
     {
         // The staging folder name is unique, so CreateNew below cannot collide with an earlier
         // run.
@@ -275,5 +277,5 @@ public partial class MainWindow : global::System.Windows.Window
     /// <summary>
     /// Closing is refused for as long as the installing flag is set.
     /// </summary>
-    private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) => e.Cancel = this.installing;
+    private void Window_Closing(object sender, CancelEventArgs e) => e.Cancel = this.installing;
 }
