@@ -43,11 +43,11 @@ public partial class MainWindow : Window
 
     private static string? FindPreviousInstall()
     {
-        using RegistryKey? k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductId + @"_is1");
+        using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductId + @"_is1");
         // The "_is1" key under HKCU is where a previous per-user install records its folder. The
         // trailing separator is trimmed so the ordinal comparison in ValidateDirectory matches the
         // trimmed path it builds.
-        return k?.GetValue("InstallLocation") is string location && !string.IsNullOrWhiteSpace(location) ? Path.TrimEndingDirectorySeparator(location) : null;
+        return key?.GetValue("InstallLocation") is string location && !string.IsNullOrWhiteSpace(location) ? Path.TrimEndingDirectorySeparator(location) : null;
     }
 
     private void Advanced_Click(object sender, RoutedEventArgs e)
